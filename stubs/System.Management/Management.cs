@@ -78,13 +78,12 @@ namespace System.Management
             }
 
             string processorId = null;
-            string midr = ReadFile(root, "sys/devices/system/cpu/cpu0/regs/identification/midr_el1");
             if (X86Base.IsSupported)
             {
                 (int eax, _, _, int edx) = X86Base.CpuId(1, 0);
                 processorId = edx.ToString("X8") + eax.ToString("X8");
             }
-            else if (midr != null)
+            else if (ReadFile(root, "sys/devices/system/cpu/cpu0/regs/identification/midr_el1") is string midr)
             {
                 processorId = Convert.ToUInt64(midr, 16).ToString("X16");
             }
