@@ -122,7 +122,7 @@ namespace BraviMex
             else  //  Try another method to get MAC Address. It doesn't support virtual machine.
             {
                 NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
-                bool flag = false;
+                bool interfaceFound = false;
                 string MacAddress = "";
 
                 foreach (NetworkInterface i in interfaces)
@@ -131,7 +131,7 @@ namespace BraviMex
                     // of its type name.
                     if (i.NetworkInterfaceType.ToString().Contains("Ethernet") || i.NetworkInterfaceType.ToString().Contains("Wireless"))
                     {
-                        flag = true;
+                        interfaceFound = true;
                     }
                     else
                     {
@@ -151,7 +151,7 @@ namespace BraviMex
                     }
                     break;
                 }
-                if (flag)
+                if (interfaceFound)
                 {
                     extractedDictionary.Add("MacAddress", MacAddress);
                 }
